@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace PresentSync
+{
+    public partial class App : Application
+    {
+    }
+}
