@@ -120,14 +120,14 @@ internal sealed class BackendServer : IDisposable
     {
         app.MapGet("/health", () => Results.Json(new { ok = true, port = _listenPort }, JsonOpts));
 
-        app.MapPost("/v1/meetings", HandleCreateMeeting);
-        app.MapPost("/v1/meetings/qr", HandleGenerateQR);
+        app.MapPost("/v1/meetings", (Delegate)HandleCreateMeeting);
+        app.MapPost("/v1/meetings/qr", (Delegate)HandleGenerateQR);
         app.MapGet("/v1/network/lan", HandleGetLanInfo);
-        app.MapPost("/v1/meetings/join", HandleJoinMeeting);
+        app.MapPost("/v1/meetings/join", (Delegate)HandleJoinMeeting);
         app.MapGet("/v1/meetings/{roomCode}", HandleGetMeeting);
         app.MapDelete("/v1/meetings/{roomCode}", HandleDeleteMeeting);
         app.MapPost("/v1/meetings/{roomCode}/send", HandleSendMessage);
-        app.MapPost("/v1/feedback", HandleFeedback);
+        app.MapPost("/v1/feedback", (Delegate)HandleFeedback);
 
         app.Map("/ws", async (HttpContext context) =>
         {
@@ -301,7 +301,7 @@ internal sealed class BackendServer : IDisposable
 
         JsonElement body;
         try { body = await ctx.Request.ReadFromJsonAsync<JsonElement>(); }
-        catch { body = default; }
+        catch { body = JsonSerializer.SerializeToElement(new { }); }
 
         var hostUserId = body.TryGetProperty("hostUserId", out var h) && h.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(h.GetString()) ? h.GetString()!.Trim() : $"host-{Guid.NewGuid().ToString()[..8]}";
         var roomName = body.TryGetProperty("roomName", out var n) && n.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(n.GetString()) ? n.GetString()!.Trim() : $"会议室-{GenerateRoomCode()}";
