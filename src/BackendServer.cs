@@ -182,7 +182,7 @@ internal sealed class BackendServer : IDisposable
         DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull
     };
 
-    private static readonly Random Rng = new();
+    private static Random Rng => Random.Shared;
 
     private static List<object> ParticipantList(Meeting meeting)
     {
@@ -335,7 +335,7 @@ internal sealed class BackendServer : IDisposable
         try { body = await ctx.Request.ReadFromJsonAsync<JsonElement>(); }
         catch { return Results.Json(new { error = "invalid_body" }, JsonOpts, statusCode: 400); }
 
-        var roomCode = body.TryGetProperty("roomCode", out var rc) ? rc.GetString()?.Trim() ?? "" : "";
+        var roomCode = GetJsonString(body, "roomCode")?.Trim() ?? "";
         var serverUrl = body.TryGetProperty("serverUrl", out var su) ? su.GetString()?.Trim() ?? "" : "";
         if (string.IsNullOrEmpty(roomCode) || string.IsNullOrEmpty(serverUrl))
             return Results.Json(new { error = "missing_roomCode_or_serverUrl" }, JsonOpts, statusCode: 400);
@@ -387,7 +387,7 @@ internal sealed class BackendServer : IDisposable
         try { body = await ctx.Request.ReadFromJsonAsync<JsonElement>(); }
         catch { return Results.Json(new { error = "invalid_body" }, JsonOpts, statusCode: 400); }
 
-        var roomCode = body.TryGetProperty("roomCode", out var rc) ? rc.GetString()?.Trim() ?? "" : "";
+        var roomCode = GetJsonString(body, "roomCode")?.Trim() ?? "";
         if (string.IsNullOrEmpty(roomCode))
             return Results.Json(new { error = "missing_room_code" }, JsonOpts, statusCode: 400);
 
@@ -419,11 +419,13 @@ internal sealed class BackendServer : IDisposable
         }, JsonOpts);
     }
 
-    private IResult HandleDeleteMeeting(string roomCode)
+    private IResult HandleDeleteMeeting(string roomCode, string? hostUserId)
     {
         var meeting = GetMeeting(roomCode);
         if (meeting is null)
             return Results.Json(new { error = "meeting_not_found" }, JsonOpts, statusCode: 404);
+        if (hostUserId != meeting.HostUserId)
+            return Results.Json(new { error = "not_host" }, JsonOpts, statusCode: 403);
 
         foreach (var p in meeting.Participants.Values)
         {
@@ -465,18 +467,13 @@ internal sealed class BackendServer : IDisposable
             var pColor = GetJsonString(profile, "cursorColor") ?? existing?.CursorColor ?? "#4A90D9";
             var assignedColor = existing != null ? pColor : AssignColor(meeting, pColor);
 
-            var part = new Participant
-            {
-                UserId = fromUserId,
-                DisplayName = GetJsonString(profile, "cursorName") ?? existing?.DisplayName ?? fromUserId,
-                CursorColor = assignedColor,
-                CursorSize = GetJsonInt(profile, "cursorSize") ?? existing?.CursorSize ?? 25,
-                ShowName = GetJsonBool(profile, "showName") ?? existing?.ShowName ?? true,
-                GlowEnabled = GetJsonBool(profile, "glowEnabled") ?? existing?.GlowEnabled ?? true,
-                Role = existing?.Role ?? "guest",
-                Ws = existing?.Ws,
-                JoinedAt = existing?.JoinedAt ?? DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
-            };
+            // An existing participant is updated in place, so its socket loop and send lock stay with it.
+            var part = existing ?? new Participant { UserId = fromUserId, JoinedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() };
+            part.DisplayName = GetJsonString(profile, "cursorName") ?? existing?.DisplayName ?? fromUserId;
+            part.CursorColor = assignedColor;
+            part.CursorSize = GetJsonInt(profile, "cursorSize") ?? existing?.CursorSize ?? 25;
+            part.ShowName = GetJsonBool(profile, "showName") ?? existing?.ShowName ?? true;
+            part.GlowEnabled = GetJsonBool(profile, "glowEnabled") ?? existing?.GlowEnabled ?? true;
             meeting.Participants[fromUserId] = part;
 
             await BroadcastAsync(meeting, new
@@ -597,7 +594,7 @@ internal sealed class BackendServer : IDisposable
             var filePath = Path.Combine(dir, "feedback.ndjson");
             await File.AppendAllTextAsync(filePath, JsonSerializer.Serialize(feedbackData, JsonOpts) + "\n");
         }
-        catch (Exception ex) { _ = ex; }
+        catch (Exception ex) { _ = ex; return Results.Json(new { error = "feedback_not_saved" }, JsonOpts, statusCode: 500); }
 
         return Results.Json(new { ok = true }, JsonOpts);
     }
@@ -620,7 +617,7 @@ internal sealed class BackendServer : IDisposable
             return;
         }
 
-        if (meeting.Participants.Count >= MaxParticipants)
+        if (meeting.Participants.Values.Count(p => p.Ws?.State == WebSocketState.Open) >= MaxParticipants)
         {
             await ws.CloseAsync((WebSocketCloseStatus)4029, "room_full", CancellationToken.None);
             return;
@@ -690,24 +687,23 @@ internal sealed class BackendServer : IDisposable
         catch (OperationCanceledException) { }
 
         // Cleanup
-        meeting.Participants.TryRemove(userId, out _);
-
-        await BroadcastAsync(meeting, new
-        {
-            type = "participant_left",
-            userId,
-            participants = ParticipantList(meeting)
-        }, null);
+        if (meeting.Participants.TryRemove(KeyValuePair.Create(userId, participant)))
+            await BroadcastAsync(meeting, new
+            {
+                type = "participant_left",
+                userId,
+                participants = ParticipantList(meeting)
+            }, null);
 
         // Schedule ghost room cleanup
-        if (meeting.Participants.IsEmpty)
+        if (!meeting.Participants.Values.Any(p => p.Ws?.State == WebSocketState.Open))
         {
             _ = Task.Run(async () =>
             {
                 try
                 {
                     await Task.Delay(60_000, _cts.Token);
-                    if (_meetings.TryGetValue(meeting.Id, out var m) && m.Participants.IsEmpty)
+                    if (_meetings.TryGetValue(meeting.Id, out var m) && !m.Participants.Values.Any(p => p.Ws?.State == WebSocketState.Open))
                     {
                         _meetings.TryRemove(m.Id, out _);
                         _roomCodeIndex.TryRemove(m.RoomCode, out _);

@@ -74,14 +74,41 @@ public class LiveSessionTests(ServerFixture server) : IClassFixture<ServerFixtur
         using var unknown = await server.ConnectAsync("0000", "ann");
         Assert.Equal(4004, (await ReceiveAsync(unknown)).GetProperty("status").GetInt32());
 
+        // Participants added over HTTP hold no socket and take no place.
         var roomCode = await server.CreateMeetingAsync();
+        var sockets = new List<ClientWebSocket>();
         for (int i = 0; i < 50; i++)
-            await server.PostAsync($"/v1/meetings/{roomCode}/send", new { type = "hello", userId = $"guest-{i}" });
+        {
+            await server.PostAsync($"/v1/meetings/{roomCode}/send", new { type = "hello", userId = $"http-{i}" });
+            sockets.Add(await server.ConnectAsync(roomCode, $"guest-{i}"));
+            Assert.Equal("welcome", (await ReceiveAsync(sockets[i])).GetProperty("type").GetString());
+        }
         using var full = await server.ConnectAsync(roomCode, "late");
         Assert.Equal(4029, (await ReceiveAsync(full)).GetProperty("status").GetInt32());
+        sockets.ForEach(socket => socket.Dispose());
 
         using var plain = await server.Http.GetAsync($"/ws?roomCode={roomCode}");
         Assert.Equal(HttpStatusCode.BadRequest, plain.StatusCode);
+    }
+
+    [Fact]
+    public async Task SameUser_HttpHelloUpdatesTheLiveEntry_AndAnOlderSocketLeavingKeepsIt()
+    {
+        var roomCode = await server.CreateMeetingAsync();
+        using var older = await server.ConnectAsync(roomCode, "ann");
+        await ReceiveAsync(older);
+        using var ann = await server.ConnectAsync(roomCode, "ann");
+        await ReceiveAsync(ann);
+
+        await server.PostAsync($"/v1/meetings/{roomCode}/send", new { type = "hello", userId = "ann", profile = new { cursorName = "Ann" } });
+        await SendAsync(ann, new { type = "hello", profile = new { cursorSize = 40 } });
+        var updated = await ReceiveAsync(ann);
+        Assert.Equal(("Ann", 40), (updated.GetProperty("displayName").GetString(), updated.GetProperty("cursorSize").GetInt32()));
+
+        try { await older.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye", CancellationToken.None); }
+        catch (WebSocketException) { /* the server ends the connection without answering the close */ }
+        var meeting = await server.SendAsync(HttpMethod.Get, $"/v1/meetings/{roomCode}", null);
+        Assert.Equal("Ann", Assert.Single(meeting.GetProperty("participants").EnumerateArray()).GetProperty("displayName").GetString());
     }
 
     [Fact]

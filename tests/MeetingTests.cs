@@ -105,13 +105,15 @@ public class MeetingTests(ServerFixture server) : IClassFixture<ServerFixture>
     }
 
     [Fact]
-    public async Task DeleteMeeting_ClosesItsSocketsWithMeetingEnded_AndRemovesTheRoom()
+    public async Task DeleteMeeting_ByItsHost_ClosesItsSocketsWithMeetingEnded_AndRemovesTheRoom()
     {
-        var roomCode = await server.CreateMeetingAsync();
-        using var ws = await server.ConnectAsync(roomCode, "ann");
+        var roomCode = (await server.PostAsync("/v1/meetings", new { hostUserId = "alice" })).GetProperty("roomCode").GetString();
+        using var ws = await server.ConnectAsync(roomCode!, "ann");
         await ServerFixture.ReceiveAsync(ws);
 
-        var deleted = await server.SendAsync(HttpMethod.Delete, $"/v1/meetings/{roomCode}", null);
+        foreach (var query in new[] { "", "?hostUserId=ann" })
+            await server.SendAsync(HttpMethod.Delete, $"/v1/meetings/{roomCode}{query}", null, HttpStatusCode.Forbidden);
+        var deleted = await server.SendAsync(HttpMethod.Delete, $"/v1/meetings/{roomCode}?hostUserId=alice", null);
         Assert.True(deleted.GetProperty("ok").GetBoolean());
         var close = await ServerFixture.ReceiveAsync(ws);
         Assert.Equal("close", close.GetProperty("type").GetString());
