@@ -55,9 +55,8 @@ internal sealed class BackendServer : IDisposable
                 health.EnsureSuccessStatusCode();
                 return _listenPort;
             }
-            catch (Exception ex)
+            catch
             {
-                _ = ex;
                 if (_app is not null)
                 {
                     try { await _app.DisposeAsync(); } catch { /* best effort */ }
@@ -85,14 +84,14 @@ internal sealed class BackendServer : IDisposable
             using var stopCts = new CancellationTokenSource(TimeSpan.FromSeconds(3));
             _app.StopAsync(stopCts.Token).ConfigureAwait(false).GetAwaiter().GetResult();
         }
-        catch (Exception ex) { _ = ex; }
+        catch { }
         try
         {
             var app = _app;
             _app = null;
             app.DisposeAsync().ConfigureAwait(false).GetAwaiter().GetResult();
         }
-        catch (Exception ex) { _ = ex; }
+        catch { }
         try { _cts.Dispose(); } catch { /* best effort */ }
     }
 
@@ -594,7 +593,7 @@ internal sealed class BackendServer : IDisposable
             var filePath = Path.Combine(dir, "feedback.ndjson");
             await File.AppendAllTextAsync(filePath, JsonSerializer.Serialize(feedbackData, JsonOpts) + "\n");
         }
-        catch (Exception ex) { _ = ex; return Results.Json(new { error = "feedback_not_saved" }, JsonOpts, statusCode: 500); }
+        catch { return Results.Json(new { error = "feedback_not_saved" }, JsonOpts, statusCode: 500); }
 
         return Results.Json(new { ok = true }, JsonOpts);
     }
