@@ -360,9 +360,9 @@ internal sealed class BackendServer : IDisposable
 
         try
         {
-            var qrGen = new QRCoder.QRCodeGenerator();
-            var qrData = qrGen.CreateQrCode(qrPayload, QRCoder.QRCodeGenerator.ECCLevel.M);
-            var png = new QRCoder.PngByteQRCode(qrData).GetGraphic(8, true);
+            var qrGen = new QRCodeGenerator();
+            var qrData = qrGen.CreateQrCode(qrPayload, QRCodeGenerator.ECCLevel.M);
+            var png = new PngByteQRCode(qrData).GetGraphic(8, true);
             var base64 = Convert.ToBase64String(png);
             return Results.Json(new { dataUrl = $"data:image/png;base64,{base64}" }, JsonOpts);
         }
